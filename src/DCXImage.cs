@@ -195,10 +195,9 @@ namespace DICOMViewLibrary
                     bit = new Bitmap((int)_InitImg.width, (int)_InitImg.Height, PixelFormat.Format24bppRgb);
 
                     // The locked buffer is 24 bpp, so the library must write Stride × Height bytes
-                    // at Scan0. The address is narrowed to 32 bits, which holds only for a 32-bit
-                    // process.
+                    // at Scan0. The whole address is passed, so this holds in a 64-bit process too.
                     bitmapData = bit.LockBits(new Rectangle(0, 0, (int)_InitImg.width, (int)_InitImg.Height), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
-                    _InitImg.GetBitmap(FrameNum, (bitmapData.Stride * bitmapData.Height), (uint)(int)(bitmapData.Scan0));
+                    _InitImg.GetBitmap(FrameNum, (bitmapData.Stride * bitmapData.Height), bitmapData.Scan0);
                     bit.UnlockBits(bitmapData);
 
                     // Presentation modules are drawn from the last to the first, so the first
@@ -313,9 +312,11 @@ namespace DICOMViewLibrary
         {
             if (_InitImg != null)
             {
-                // Releases the COM wrapper immediately rather than waiting for finalization.
-                // Setting the field to null makes repeated calls do nothing.
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(_InitImg);
+                // Releases a COM wrapper immediately rather than waiting for finalization; an
+                // object that is not COM is only dropped. Setting the field to null makes
+                // repeated calls do nothing.
+                if (System.Runtime.InteropServices.Marshal.IsComObject(_InitImg))
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(_InitImg);
                 _InitImg = null;
             }
         }

@@ -21,9 +21,11 @@ namespace DICOMViewLibrary
         #region Variables Declarations
 
         /// <summary>
-        /// Describes the pixel format for each bitmap that creates for displaying images.
+        /// Describes the pixel format for each bitmap that creates for displaying images. It holds
+        /// alpha because libgdiplus corrupts its heap when it rotates a bitmap without alpha that
+        /// has been drawn into.
         /// </summary>
-        public const PixelFormat imagePixelFormat = PixelFormat.Format24bppRgb;
+        public const PixelFormat imagePixelFormat = PixelFormat.Format32bppArgb;
 
         /// <summary>
         /// Contains a value that indicates whether a sequence of images is currently loading.
