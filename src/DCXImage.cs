@@ -365,8 +365,10 @@ namespace DICOMViewLibrary
                 if (_InitImg.VOILookupTables != null)
                 {
                     // The index is passed through without a range check. It is ignored when the
-                    // image has no VOI tables.
+                    // image has no VOI tables. The cache is invalidated so the next request
+                    // extracts the frame with the selected table.
                     _InitImg.VOI_LUT = LUTIndex;
+                    _LastExtractedFrameNum = -1;
                 }
             }
         }

@@ -1701,15 +1701,11 @@ namespace DICOMViewLibrary
                                         }
                                         else
                                         {
-                                            // The frame is copied into a new 24bpp bitmap, and the
-                                            // flips and rotation below act on this copy, not on
-                                            // frameBitmap.
-                                            tempBitmap = new Bitmap(frameBitmap.Width, frameBitmap.Height, imagePixelFormat);
-
-                                            using (Graphics g = Graphics.FromImage(tempBitmap))
-                                            {
-                                                g.DrawImage(frameBitmap, new Rectangle(0, 0, frameBitmap.Width, frameBitmap.Height), new Rectangle(0, 0, frameBitmap.Width, frameBitmap.Height), GraphicsUnit.Pixel);
-                                            }
+                                            // The frame is copied into a new bitmap, and the flips
+                                            // and rotation below act on this copy, not on
+                                            // frameBitmap. It is cloned, not drawn: libgdiplus
+                                            // does not flip a bitmap that has been drawn into.
+                                            tempBitmap = frameBitmap.Clone(new Rectangle(0, 0, frameBitmap.Width, frameBitmap.Height), imagePixelFormat);
 
                                             // Flips are applied before the rotation, so a flipped
                                             // image rotates as it appears on screen.
