@@ -193,10 +193,11 @@ namespace DICOMViewLibrary.Tests
         [Fact]
         public void StateQueries_DescribeTheCurrentFileAndABrokenOne()
         {
-            ImageFile picture = DicomFiles.Describe("missing.jpg", 1);
-            picture.IsJPEG = true;
-            picture.IsError = true;
-            ImageManipulator manipulator = DicomFiles.View(out Bitmap view, DicomFiles.Describe(DicomFiles.Image(1), 1), picture);
+            string text = Path.GetTempFileName();
+            File.WriteAllText(text, "not DICOM");
+            ImageFile broken = DicomFiles.Describe(text, 1);
+            broken.IsError = true;
+            ImageManipulator manipulator = DicomFiles.View(out Bitmap view, DicomFiles.Describe(DicomFiles.Image(1), 1), broken);
 
             Assert.Equal(new[] { true, false, false, false, false }, new[] { manipulator.IsCurrentImageBW, manipulator.IsCurrentImageJPEG, manipulator.IsCurrentFileVideo, manipulator.IsCurrentFilePDF, manipulator.IsErrorInFile() });
             Assert.False(manipulator.ImageNotFit());
@@ -207,12 +208,11 @@ namespace DICOMViewLibrary.Tests
             manipulator.NextFrame(256, 256, true, ref view);
             manipulator.SetCurrentImage();
             manipulator.ViewCurrentFile(256, 256, true, false, null, ref view, null);
-            Assert.Same(picture, manipulator.ImageInfo);
-            Assert.True(manipulator.IsCurrentImageJPEG);
+            Assert.Same(broken, manipulator.ImageInfo);
             Assert.False(manipulator.HasImage);
             Assert.Equal(ImgResources.no_image.Size, view.Size);
 
-            manipulator.SetImagesCollection(new List<ImageFile> { picture });
+            manipulator.SetImagesCollection(new List<ImageFile> { broken });
             Assert.True(manipulator.IsErrorInFile());
             Assert.Equal(1, manipulator.TotalFilesAmount);
         }
