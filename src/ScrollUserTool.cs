@@ -14,9 +14,8 @@ namespace DICOMViewLibrary
         /// </summary>
         private ImageManipulator _ImageManipulator;
         /// <summary>
-        /// Pointer position at the previous press or move
+        /// Pointer height at the previous press or move; only vertical drags count
         /// </summary>
-        private int _LastX;
         private int _LastY;
         private bool _MouseDown;
 
@@ -37,7 +36,6 @@ namespace DICOMViewLibrary
         public void MouseDown(int MouseX, int MouseY)
         {
             _MouseDown = true;
-            _LastX = MouseX;
             _LastY = MouseY;
         }
         /// <summary>
@@ -74,7 +72,6 @@ namespace DICOMViewLibrary
                     _ImageManipulator.ViewCurrentFile(-1, -1, true, false, null, ref BitmapToDraw, null);
                 }
 
-                _LastX = MouseX;
                 _LastY = MouseY;
 
                 return totalFramesIndex != _ImageManipulator.TotalFramesIndex;

@@ -15,9 +15,8 @@ namespace DICOMViewLibrary
         /// </summary>
         private ImageManipulator _ImageManipulator;
         /// <summary>
-        /// Pointer position at the previous press or move
+        /// Pointer height at the previous press or move; only vertical drags count
         /// </summary>
-        private int _LastX;
         private int _LastY;
         private bool _MouseDown;
 
@@ -38,7 +37,6 @@ namespace DICOMViewLibrary
         public void MouseDown(int MouseX, int MouseY)
         {
             _MouseDown = true;
-            _LastX = MouseX;
             _LastY = MouseY;
         }
         /// <summary>
@@ -69,7 +67,6 @@ namespace DICOMViewLibrary
                 if (percents != 0)
                     _ImageManipulator.Zoom(percents, ref BitmapToDraw);
 
-                _LastX = MouseX;
                 _LastY = MouseY;
 
                 // Zoom refuses sizes out of its range, which leaves the zoom as it was.
