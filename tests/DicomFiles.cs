@@ -13,13 +13,14 @@ namespace DICOMViewLibrary.Tests
     internal static class DicomFiles
     {
         /// <summary>
-        /// Writes a DICOM file from dump text, one "(gggg,eeee) VR value" line per element
+        /// Writes a DICOM file from dump text, one "(gggg,eeee) VR value" line per element, in
+        /// ISO-8859-1 (ISO_IR 100), since dump2dcm copies the value bytes as they are
         /// </summary>
         /// <returns>The path of the new file</returns>
         public static string Make(string Dump)
         {
             string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            File.WriteAllText(path + ".dump", Dump);
+            File.WriteAllText(path + ".dump", Dump, Encoding.GetEncoding("ISO-8859-1"));
 
             ProcessStartInfo info = new ProcessStartInfo("dump2dcm", "+l 1000000 +te \"" + path + ".dump\" \"" + path + ".dcm\"");
             info.UseShellExecute = false;

@@ -67,9 +67,9 @@ namespace DICOMViewLibrary.Tests
             DCXOBJ image = Open(DicomFiles.Image(1));
             Func<string, string> concept = meaning => "(0040,a043) SQ (Sequence with undefined length)\n(fffe,e000) na (Item with undefined length)\n(0008,0100) SH 1\n" +
                 "(0008,0102) SH 99TEST\n(0008,0104) LO " + meaning + "\n(fffe,e00d) na (ItemDelimitationItem)\n(fffe,e0dd) na (SequenceDelimitationItem)\n";
-            DCXOBJ report = Open(DicomFiles.Make("(0008,0016) UI =BasicTextSRStorage\n(0008,0018) UI 1.2.3.1\n(0020,000d) UI 1.2.3.2\n(0020,000e) UI 1.2.3.3\n(0008,0060) CS SR\n(0040,a040) CS CONTAINER\n(0040,a050) CS SEPARATE\n" + concept("Findings") +
+            DCXOBJ report = Open(DicomFiles.Make("(0008,0005) CS ISO_IR 100\n(0008,0016) UI =BasicTextSRStorage\n(0010,0010) PN Müller\n(0008,0018) UI 1.2.3.1\n(0020,000d) UI 1.2.3.2\n(0020,000e) UI 1.2.3.3\n(0008,0060) CS SR\n(0040,a040) CS CONTAINER\n(0040,a050) CS SEPARATE\n" + concept("Findings") +
                 "(0040,a730) SQ (Sequence with undefined length)\n(fffe,e000) na (Item with undefined length)\n(0040,a010) CS CONTAINS\n(0040,a040) CS TEXT\n" + concept("Finding") +
-                "(0040,a160) UT No abnormality seen\n(fffe,e00d) na (ItemDelimitationItem)\n(fffe,e0dd) na (SequenceDelimitationItem)\n"));
+                "(0040,a160) UT Größe unverändert\n(fffe,e00d) na (ItemDelimitationItem)\n(fffe,e0dd) na (SequenceDelimitationItem)\n"));
 
             Assert.Equal(".pdf", EmbeddedExtractor.GetEmbeddedExtension(pdf));
             Assert.Equal("", EmbeddedExtractor.GetEmbeddedExtension(image));
@@ -78,7 +78,8 @@ namespace DICOMViewLibrary.Tests
             Assert.Equal(document, File.ReadAllBytes(saved));
 
             Assert.True(EmbeddedExtractor.IsSRReport(report, out string html));
-            Assert.Contains("No abnormality seen", html);
+            Assert.Contains("Größe unverändert", html);
+            Assert.Equal("Müller", DICOMCommon.DCXFunctions.GetElementValueAsString(report, 0x00100010, false));
             Assert.False(EmbeddedExtractor.IsSRReport(image, out html));
             Assert.Equal("", html);
         }

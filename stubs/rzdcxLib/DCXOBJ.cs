@@ -36,7 +36,7 @@ namespace rzdcxLib
         /// <param name="fileName">The DICOM file</param>
         public void openFile(string fileName)
         {
-            string xml = Encoding.UTF8.GetString(Dcmtk.Run("dcm2xml", "+M +Wb +Eb", fileName));
+            string xml = Encoding.UTF8.GetString(Dcmtk.Run("dcm2xml", "+M +Wb +Eb +U8", fileName));
             _DataSet = XDocument.Parse(xml).Root.Element("data-set");
             FilePath = fileName;
         }

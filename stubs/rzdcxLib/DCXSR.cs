@@ -28,7 +28,7 @@ namespace rzdcxLib
 
         public string ToHtml()
         {
-            return Encoding.UTF8.GetString(Dcmtk.Run("dsr2html", "", Object.FilePath));
+            return Encoding.UTF8.GetString(Dcmtk.Run("dsr2html", "+U8", Object.FilePath));
         }
     }
 }
