@@ -93,13 +93,12 @@ namespace DICOMViewLibrary
             Playing = false;
             CurrentLoopMode = LoopMode.StartOver;
 
+            // The frame count is stored before the rate is set, so CurrentLoopTime holds from
+            // construction.
+            _FramesNumber = FramesNumber;
             CurrentFrameRate = 1;
             CurrentFrameInterval = 1000;
             CurrentCineAction = CineAction.Next;
-            
-            // The rate is set before the frame count is stored, so CurrentLoopTime is 0 after
-            // construction until CurrentFrameRate is assigned again.
-            _FramesNumber = FramesNumber;
         }
     }
 }

@@ -249,7 +249,14 @@ namespace DICOMViewLibrary
                 catch (Exception)
                 {
                     // Any failure gives null, including a call made after CleanMemory has cleared
-                    // the image.
+                    // the image. The bitmap held, locked or half drawn, is released, and no frame
+                    // stays cached.
+                    if (bit != null)
+                    {
+                        bit.Dispose();
+                        bit = null;
+                    }
+                    _LastExtractedFrameNum = -1;
                     return null;
 
                 }

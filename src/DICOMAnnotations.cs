@@ -58,9 +58,11 @@ namespace DICOMViewLibrary
             if (ToRight)
             {
                 // Far alignment pushes the text against the right edge of its area.
-                StringFormat txtFormat = new StringFormat();
-                txtFormat.Alignment = StringAlignment.Far;
-                g.DrawString(AnnotationText, AnnotationFont, AnnotationBrush, AnnotationArea, txtFormat);
+                using (StringFormat txtFormat = new StringFormat())
+                {
+                    txtFormat.Alignment = StringAlignment.Far;
+                    g.DrawString(AnnotationText, AnnotationFont, AnnotationBrush, AnnotationArea, txtFormat);
+                }
             }
             else
             {
@@ -207,8 +209,12 @@ namespace DICOMViewLibrary
         public void LoadAnnotations(ImageFile img)
 
         {
-            // Every load rebuilds the entries from scratch. UpdateManipulatorValues finds the
-            // Window and Zoom entries by these names.
+            // Every load rebuilds the entries from scratch, releasing the old entries' brushes.
+            // UpdateManipulatorValues finds the Window and Zoom entries by these names.
+            foreach (AnnotationEntry Annot in _Entries)
+            {
+                Annot.AnnotationBrush.Dispose();
+            }
             _Entries.Clear();
             string Txt;
             Patient CurrentPatient = img.ParentInfo.GetMyInfo().StudyInfo.PatientInfo;
@@ -336,6 +342,10 @@ namespace DICOMViewLibrary
             _filesCount = NumOfFiles;
             _framesCount = img.NumberOfFrames;
 
+            foreach (AnnotationEntry Annot in _Entries)
+            {
+                Annot.AnnotationBrush.Dispose();
+            }
             _Entries.Clear();
 
             // The counter starts as if the series layout were 1, until SetCurrentImage supplies

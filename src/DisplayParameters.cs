@@ -115,7 +115,7 @@ namespace DICOMViewLibrary
         /// <summary>
         /// Standard rotation about centerPoint. With screen Y pointing down, a positive angle turns
         /// clockwise: (130,100) at 90 degrees about (100,100) gives (100,130). Results are
-        /// truncated toward zero, not rounded.
+        /// rounded to the nearest pixel, since the sine and cosine are not exact.
         /// </summary>
         public static Point RotatePoint(Point pointToRotate, Point centerPoint, double angleInDegrees)
         {
@@ -124,10 +124,10 @@ namespace DICOMViewLibrary
             double sinTheta = Math.Sin(angleInRadians);
             return new Point
             {
-                X = (int)
+                X = (int)Math.Round
                     (cosTheta * (pointToRotate.X - centerPoint.X) -
                     sinTheta * (pointToRotate.Y - centerPoint.Y) + centerPoint.X),
-                Y = (int)
+                Y = (int)Math.Round
                     (sinTheta * (pointToRotate.X - centerPoint.X) +
                     cosTheta * (pointToRotate.Y - centerPoint.Y) + centerPoint.Y)
             };

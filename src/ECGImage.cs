@@ -162,8 +162,8 @@ namespace DICOMViewLibrary
         }
 
         /// <summary>
-        /// Throws only when no DICOM reader is registered. Read errors are swallowed, so a load
-        /// that throws keeps whatever recording was loaded before.
+        /// Throws when no DICOM reader is registered or the file cannot be read, so the caller
+        /// does not take a failed load for the recording.
         /// </summary>
         public void LoadFile(string imgPath, string SOPInstanceUID, List<DICOMViewerDAL.DICOMPresentationModule> resModule)
         {
@@ -184,6 +184,7 @@ namespace DICOMViewLibrary
             catch(Exception ex)
             {
                 string msg = ex.Message;
+                throw;
             }          
         }
 
@@ -295,6 +296,7 @@ namespace DICOMViewLibrary
             }
 
             ECGDraw.DrawECG(g, _CurrentSignal, _LeadType, 0, 25, gain, true);
+            g.Dispose();
             return bmp;
         }
 

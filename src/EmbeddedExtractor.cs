@@ -33,7 +33,10 @@ namespace DICOMViewLibrary
             if (MimeTypeToExtension.TryGetValue(key, out var extension))
                 return extension;
 
-            extension = Registry.ClassesRoot.OpenSubKey(key, false)?.GetValue("Extension", null)?.ToString() ?? string.Empty;
+            using (RegistryKey mimeKey = Registry.ClassesRoot.OpenSubKey(key, false))
+            {
+                extension = mimeKey?.GetValue("Extension", null)?.ToString() ?? string.Empty;
+            }
             MimeTypeToExtension[key] = extension;
             return extension;
         }
@@ -69,9 +72,10 @@ namespace DICOMViewLibrary
         {
             byte[] DocVal = (byte[])dicomObject.getElementByTag(EncapsulatedDocumentTag).ValueArray;
 
-            System.IO.FileStream fs = new System.IO.FileStream(FName, System.IO.FileMode.Create, System.IO.FileAccess.Write);
-            fs.Write(DocVal, 0, DocVal.Length);
-            fs.Close();
+            using (System.IO.FileStream fs = new System.IO.FileStream(FName, System.IO.FileMode.Create, System.IO.FileAccess.Write))
+            {
+                fs.Write(DocVal, 0, DocVal.Length);
+            }
         }
 
         public static bool IsSRReport(DCXOBJ dicomObject, out string ReportText)

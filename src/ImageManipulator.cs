@@ -447,8 +447,12 @@ namespace DICOMViewLibrary
             set 
             { 
                 _rows = value;
-                // Changing the row count rebuilds the per-cell annotation parts.
-                BuildDICOMOnePartAnnotations();
+                // Changing the row count rebuilds the per-cell annotation parts, when there are
+                // annotations and a file list to build them from.
+                if (_DICOMAnnotations != null && _imgs != null && _imgs.Count > 0)
+                {
+                    BuildDICOMOnePartAnnotations();
+                }
             }
         }
 
@@ -669,10 +673,13 @@ namespace DICOMViewLibrary
                 _imgs = imgs;
 
                 // refresh annotations file count
-                foreach (DICOMOnePartAnnotations oPA in _DICOMOnePartAnnotations)
+                if (_DICOMOnePartAnnotations != null)
                 {
-                    // Annotation parts show the file count, so they get the size of the new list.
-                    oPA.SetFilesCount(_imgs.Count);
+                    foreach (DICOMOnePartAnnotations oPA in _DICOMOnePartAnnotations)
+                    {
+                        // Annotation parts show the file count, so they get the size of the new list.
+                        oPA.SetFilesCount(_imgs.Count);
+                    }
                 }
 
                 if (selectedFilePath != "")
@@ -684,11 +691,12 @@ namespace DICOMViewLibrary
                     _totalFramesIdx = 0;
 
                     // adjust frames count
-                    string path = "";
+                    string path = _imgs[0].FilePath;
                     // The indices are stepped the way NextFrame steps them, until the selected
-                    // file's path is reached. Within a file only the frame and total indices rise.
-                    // Crossing to a file raises the total index once.
-                    while (path != selectedFilePath)
+                    // file's path is reached, or the last file when the list does not hold it.
+                    // Within a file only the frame and total indices rise. Crossing to a file
+                    // raises the total index once and starts at that file's first frame.
+                    while (path != selectedFilePath && _curFileIdx < _imgs.Count - 1)
                     {
                         // if file is ended, go to next file
                         if (_curFrameIdx < _framesCount - 1)
@@ -700,6 +708,8 @@ namespace DICOMViewLibrary
                         {
                             _curFileIdx++;
                             _totalFramesIdx++;
+                            _curFrameIdx = 0;
+                            _framesCount = _imgs[_curFileIdx].NumberOfFrames;
                             path = _imgs[_curFileIdx].FilePath;
                         }
                     }
@@ -1594,6 +1604,9 @@ namespace DICOMViewLibrary
             // allocate new size only if sizes was defined
             if (scaledWidth != -1 && scaledHeight != -1)
             {
+                // The previous bitmap is released once its replacement exists.
+                Bitmap oldBitmap = ScaledBitmap;
+
                 // Bitmaps above 2,560,000 pixels (1600 x 1600) are shrunk to fit a 1600 x 1600
                 // square with the aspect ratio kept. For example, 4000 x 2000 gives relation
                 // min(0.4, 0.8) = 0.4, so the bitmap is 1600 x 800. ScaledBitmap can therefore be
@@ -1607,6 +1620,11 @@ namespace DICOMViewLibrary
                 else
                 {
                     ScaledBitmap = new Bitmap(scaledWidth, scaledHeight, imagePixelFormat);
+                }
+
+                if (oldBitmap != null)
+                {
+                    oldBitmap.Dispose();
                 }
             }
 
@@ -1742,6 +1760,16 @@ namespace DICOMViewLibrary
                                         {
                                             g.DrawImage(tempBitmap, new Rectangle(0, 0, ScaledBitmap.Width, ScaledBitmap.Height), new Rectangle(0, 0, tempBitmap.Width, tempBitmap.Height), GraphicsUnit.Pixel);
                                         }
+
+                                        // The copy or placeholder is released once drawn, and so is a
+                                        // frame loaded from another file or drawn anew by an ECG. A
+                                        // DICOM or JPEG frame of the current file stays, since its
+                                        // image object keeps it for the next call.
+                                        tempBitmap.Dispose();
+                                        if (frameBitmap != null && (curFileIdx != _curFileIdx || IsECG))
+                                        {
+                                            frameBitmap.Dispose();
+                                        }
                                     }
 
                                     // Every cell is cleared to black first, so cells past the last
@@ -1803,8 +1831,8 @@ namespace DICOMViewLibrary
                                     graph.DrawLine(_linePen, i * _boxWidth, 0, i * _boxWidth, BitmapToDraw.Height);
                             }
 
-                            // if annotations to be displayed
-                            if (!IsECG && _ShowTexts && _curFileIdx < _imgs.Count)
+                            // if annotations to be displayed, and were made at construction
+                            if (!IsECG && _ShowTexts && _DICOMAnnotations != null && _curFileIdx < _imgs.Count)
                             {
                                 // adjust the annotations manipulator properties
                                 _DICOMAnnotations.UpdateManipulatorValues();
@@ -1842,10 +1870,12 @@ namespace DICOMViewLibrary
                             if (_ShowNonDiagWarning) // draw warning that the images are no meant for diagnostic purpuses
                             {
                                 RectangleF stringRect = new System.Drawing.Rectangle(0, 20, BitmapToDraw.Width, BitmapToDraw.Height);
-                                StringFormat strFormat = new StringFormat();
-                                strFormat.Alignment = StringAlignment.Center;
+                                using (StringFormat strFormat = new StringFormat())
+                                {
+                                    strFormat.Alignment = StringAlignment.Center;
 
-                                graph.DrawString("Images are for Information Only", _font, _semiTransBrush, stringRect, strFormat);
+                                    graph.DrawString("Images are for Information Only", _font, _semiTransBrush, stringRect, strFormat);
+                                }
                             }
                         }
                     }

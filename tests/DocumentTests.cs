@@ -53,7 +53,8 @@ namespace DICOMViewLibrary.Tests
                 Bitmap logo = new Bitmap(64, 64);
                 manipulator.LoadDICOMFile(other, 0, 64, 64, true, null, ref logo);
                 Assert.Equal(kind.Item2.Size, logo.Size);
-                Assert.Equal(kind.Item2.Size, manipulator.GetThumbnailFrame(64, 64).Size);
+                // An unreadable ECG has no image, so its thumbnail frame is the broken file's.
+                Assert.Equal((other.IsECG ? ImgResources.no_image_small : kind.Item2).Size, manipulator.GetThumbnailFrame(64, 64).Size);
             }
         }
 

@@ -75,7 +75,7 @@ namespace DICOMViewLibrary.Tests
         [Fact]
         public void DrawsTheTwelveLeadsOneARowOnTheGrid()
         {
-            View(out Bitmap bmp);
+            ImageManipulator man = View(out Bitmap bmp);
 
             // III, aVR, aVL and aVF derived from I and II
             int[] expected = { 6, 18, 12, -12, -3, 15, -9, -3, 3, 9, 15, 12 };
@@ -85,6 +85,13 @@ namespace DICOMViewLibrary.Tests
             // White paper; a 1 mm line at x = 63
             Assert.False(Tinted(bmp, 61, 61, 40));
             Assert.True(Tinted(bmp, 62, 63, 40));
+
+            // An unreadable file shows no image, not the recording before it.
+            string broken = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllText(broken, "not DICOM");
+            man.SetImagesCollection(new List<ImageFile> { new ImageFile { FilePath = broken, IsECG = true, NumberOfFrames = 1, ParentInfo = new Series { StudyInfo = new Study { PatientInfo = new Patient() } } } });
+            man.ViewCurrentFile(800, 600, false, false, null, ref bmp, null);
+            Assert.False(man.HasImage);
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using DICOMViewerDAL;
 using rzdcxLib;
 using Xunit;
@@ -93,6 +94,15 @@ namespace DICOMViewLibrary.Tests
             manipulator.ShowNonDiagWarning = false;
             manipulator.FlipHorizontally(ref view);
             Assert.False(HasText(view, 0, 0, 256, 60));
+
+            // Built without annotations, the rows, a new list and texts turned on draw the image alone.
+            manipulator = new ImageManipulator(false);
+            manipulator.Rows = 1;
+            manipulator.SetImagesCollection(new List<ImageFile> { file });
+            manipulator.AddImageToSequenceCollection(new List<ImageFile> { DicomFiles.Describe(DicomFiles.Image(1), 1), file });
+            manipulator.ShowTexts = true;
+            manipulator.ViewCurrentFile(256, 256, false, false, null, ref view, null);
+            AssertLevels(DicomFiles.Quadrants(view), 500, 1500, 2500, 3500);
         }
 
         [Fact]
@@ -143,6 +153,12 @@ namespace DICOMViewLibrary.Tests
             manipulator.AddImageToSequenceCollection(new List<ImageFile> { added, first, second });
             Assert.Same(second, manipulator.ImageInfo);
             Assert.Equal(3, manipulator.TotalFilesAmount);
+            Assert.Equal(3, manipulator.TotalFramesIndex);
+
+            // The current file at the head of a new list, or missing from it, ends the search.
+            Assert.True(Task.Run(() => manipulator.AddImageToSequenceCollection(new List<ImageFile> { second, added })).Wait(10000));
+            Assert.Equal(new[] { 0, 0 }, new[] { manipulator.CurrentFileIndex, manipulator.TotalFramesIndex });
+            Assert.True(Task.Run(() => manipulator.AddImageToSequenceCollection(new List<ImageFile> { first, added })).Wait(10000));
         }
 
         [Fact]
