@@ -89,7 +89,9 @@ namespace DICOMViewLibrary.Tests
             // An unreadable file shows no image, not the recording before it.
             string broken = System.IO.Path.GetTempFileName();
             System.IO.File.WriteAllText(broken, "not DICOM");
-            man.SetImagesCollection(new List<ImageFile> { new ImageFile { FilePath = broken, IsECG = true, NumberOfFrames = 1, ParentInfo = new Series { StudyInfo = new Study { PatientInfo = new Patient() } } } });
+            ImageFile unreadable = DicomFiles.Describe(broken, 1);
+            unreadable.IsECG = true;
+            man.SetImagesCollection(new List<ImageFile> { unreadable });
             man.ViewCurrentFile(800, 600, false, false, null, ref bmp, null);
             Assert.False(man.HasImage);
         }
