@@ -646,15 +646,6 @@ namespace DICOMViewLibrary
             _curFileIdx = 0;
             _curFrameIdx = 0;
             _totalFramesIdx = 0;
-
-            int curMin = 1;
-            for (int i = imgs.Count - 1; i >= 0; i--)
-            {
-                if (imgs[i].NumberOfFrames > curMin)
-                {
-                    curMin = imgs[i].NumberOfFrames;
-                }
-            }
         }
 
         public void AddImageToSequenceCollection(List<ImageFile> imgs)
@@ -1364,22 +1355,22 @@ namespace DICOMViewLibrary
                 // Zoom 1.8 and ShiftX 60.
                 if (Math.Abs(Percents) < 100)
                 {
-                    tempzoom = (float)(100 + Percents) * _CurrentDisplayParameters.Zoom / 100;
-                    tempshiftX = (int)((float)(100 + Percents) * (float)_CurrentDisplayParameters.ShiftX / 100);
-                    tempshiftY = (int)((float)(100 + Percents) * (float)_CurrentDisplayParameters.ShiftY / 100);
+                    tempzoom = (100 + Percents) * _CurrentDisplayParameters.Zoom / 100;
+                    tempshiftX = (int)((float)(100 + Percents) * _CurrentDisplayParameters.ShiftX / 100);
+                    tempshiftY = (int)((float)(100 + Percents) * _CurrentDisplayParameters.ShiftY / 100);
 
                 }
                 else if (Percents == 100)
                 {
                     tempzoom = _CurrentDisplayParameters.Zoom * 2;
-                    tempshiftX = (int)((float)_CurrentDisplayParameters.ShiftX*2);
-                    tempshiftY = (int)((float)_CurrentDisplayParameters.ShiftY * 2);
+                    tempshiftX = _CurrentDisplayParameters.ShiftX * 2;
+                    tempshiftY = _CurrentDisplayParameters.ShiftY * 2;
                 }
                 else
                 {
                     tempzoom = _CurrentDisplayParameters.Zoom /2;
-                    tempshiftX = (int)((float)_CurrentDisplayParameters.ShiftX/2);
-                    tempshiftY = (int)((float)_CurrentDisplayParameters.ShiftY/ 2);
+                    tempshiftX = _CurrentDisplayParameters.ShiftX / 2;
+                    tempshiftY = _CurrentDisplayParameters.ShiftY / 2;
                 }
 
 
@@ -1689,7 +1680,7 @@ namespace DICOMViewLibrary
                         Bitmap frameBitmap = null;
                         int curFileIdx = _curFileIdx;
 
-                        using(Graphics graph = Graphics.FromImage((Bitmap)BitmapToDraw))
+                        using(Graphics graph = Graphics.FromImage(BitmapToDraw))
                         {
                             for (int j = 0; j < _rows; j++)
                             {
