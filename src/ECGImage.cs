@@ -77,11 +77,11 @@ namespace DICOMViewLibrary
 
                             if (_CurrentSignal.IsBuffered == true)
                             {
-                                ECGConversion.ECGSignals.BufferedSignals _Sig = _CurrentSignal.AsBufferedSignals;
+                                ECGConversion.ECGSignals.BufferedSignals bufferedSignals = _CurrentSignal.AsBufferedSignals;
 
                                 // Only the first 60 seconds are loaded from the real rhythm start.
                                 // At 500 samples per second that is 30000 samples.
-                                _Sig.LoadSignal(_Sig.RealRhythmStart, _Sig.RealRhythmStart + 60 * _Sig.RhythmSamplesPerSecond);
+                                bufferedSignals.LoadSignal(bufferedSignals.RealRhythmStart, bufferedSignals.RealRhythmStart + 60 * bufferedSignals.RhythmSamplesPerSecond);
                             }
                             else
                             {
@@ -173,19 +173,9 @@ namespace DICOMViewLibrary
             if (Rdr == null)
                 throw new System.ApplicationException("No plugin");
 
-            try
-            {
-                ECGConfig _Config = ECGConverter.Instance.getConfig("DICOM");
+            ECGConfig config = ECGConverter.Instance.getConfig("DICOM");
 
-                IECGFormat _Obj = Rdr.Read(imgPath, 0, _Config);
-
-                CurrentECG = _Obj;
-            }
-            catch(Exception ex)
-            {
-                string msg = ex.Message;
-                throw;
-            }          
+            CurrentECG = Rdr.Read(imgPath, 0, config);
         }
 
         public void InitImage()
@@ -354,7 +344,7 @@ namespace DICOMViewLibrary
 
             try
             {
-                ECGConversion.ECGDiagnostic.Statements Diags;;
+                ECGConversion.ECGDiagnostic.Statements Diags;
 
                 if (_CurrentECG.Diagnostics != null)
                 {
@@ -419,8 +409,6 @@ namespace DICOMViewLibrary
                         if (meas != null)
                             if (meas.measurment != null && meas.measurment.Length > 0 && meas.measurment[0] != null)
                             {
-                                ECGConversion.ECGGlobalMeasurements.GlobalMeasurement m = meas.measurment[0];
-
                                 int VentRate = meas.VentRate != ECGConversion.ECGGlobalMeasurements.GlobalMeasurement.NoValue ? meas.VentRate : 0;
 
                                 int PRint = meas.PRint != ECGConversion.ECGGlobalMeasurements.GlobalMeasurement.NoValue ? meas.measurment[0].PRint : 0;
