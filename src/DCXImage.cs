@@ -275,12 +275,12 @@ namespace DICOMViewLibrary
         private float CalculateRelation(float NewWidth, float NewHeight, float OldWidth, float OldHeight)
         {
             // The smaller of the two ratios makes both dimensions fit inside the target.
-            float _Relation = 1;
+            float relation = 1;
 
-            float xA = NewWidth / OldWidth;
-            _Relation = NewHeight / OldHeight;
+            float relW = NewWidth / OldWidth;
+            relation = NewHeight / OldHeight;
 
-            return Math.Min(xA, _Relation);
+            return Math.Min(relW, relation);
         }
 
         /// <summary>

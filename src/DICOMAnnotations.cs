@@ -405,13 +405,13 @@ namespace DICOMViewLibrary
                 }
                 else
                 {
-                    int k = CurIdx + 1;
-                    int l = CurIdx + SeriesLayout;
+                    int first = CurIdx + 1;
+                    int last = CurIdx + SeriesLayout;
                     // The range end is capped at the file count, so the last page of a layout
                     // never shows numbers beyond it.
-                    if (l > _filesCount)
-                        l = _filesCount;
-                    Txt = PadFrameNumber(k.ToString()) + " - " + PadFrameNumber(l.ToString());
+                    if (last > _filesCount)
+                        last = _filesCount;
+                    Txt = PadFrameNumber(first.ToString()) + " - " + PadFrameNumber(last.ToString());
                 }
                 return Txt + (_filesCount > 1 ? "/" + _filesCount.ToString() : "");
             }
